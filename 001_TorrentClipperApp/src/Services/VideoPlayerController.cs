@@ -54,7 +54,7 @@ public sealed class VideoPlayerController : IAsyncDisposable
 
     public VideoPlayerController()
     {
-        Core.Initialize();
+        LibVLCSharp.Shared.Core.Initialize();
 
         // network-caching is in milliseconds, so about 2.5 s is buffered before playback. This
         // gives slow torrent pieces room to arrive.

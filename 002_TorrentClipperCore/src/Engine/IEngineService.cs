@@ -49,3 +49,7 @@ public sealed record DiagEventDto(
     [property: JsonPropertyName("ts")] string Timestamp,
     [property: JsonPropertyName("category")] string Category,
     [property: JsonPropertyName("message")] string Message);
+
+public sealed record EngineDiagnosticsDto(
+    [property: JsonPropertyName("trackers")] IReadOnlyList<TrackerDiagDto> Trackers,
+    [property: JsonPropertyName("events")] IReadOnlyList<DiagEventDto> Events);
