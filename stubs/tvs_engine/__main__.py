@@ -6,6 +6,7 @@ import hashlib
 import http.server
 import json
 import os
+import select
 import socket
 import sys
 import threading
@@ -13,6 +14,7 @@ import time
 import urllib.parse
 
 PROBE_END_BYTES = 1024 * 1024
+STRICT_GRACE_SECONDS = 1.0
 RPC_METHODS = {"ping", "open_torrent", "describe_torrent", "request_probe_ends", "set_wanted", "release_wanted",
                "boost_torrent", "get_status", "get_strict_misses", "clear_strict_misses", "connect_peer",
                "get_diagnostics"}
@@ -368,16 +370,23 @@ class Engine:
         if handler.command == "HEAD":
             return
         pos, last = base + start, base + end
+        # A small send buffer keeps what is sent ahead of the reader small, so a strict read that
+        # reaches a missing piece is close to what the reader really consumed.
+        handler.connection.setsockopt(socket.SOL_SOCKET, socket.SO_SNDBUF, 64 * 1024)
         first_piece, last_piece = pos // t.piece_length, last // t.piece_length
         if not strict:
             with self.cond:
                 self.want(t, consumer, range(first_piece, last_piece + 1), mode)
         for p in range(first_piece, last_piece + 1):
+            if strict and p not in t.have:
+                # What was sent may still sit unread in socket buffers. A reader that closes within
+                # the grace time never needed this piece; one still waiting did.
+                if not self.reader_closed(handler, STRICT_GRACE_SECONDS):
+                    with self.cond:
+                        t.strict_misses.setdefault(consumer, set()).add(p)
+                        self.event("strict", f"{t.id}: strict miss on piece {p} for {consumer}")
+                return
             with self.cond:
-                if strict and p not in t.have:
-                    t.strict_misses.setdefault(consumer, set()).add(p)
-                    self.event("strict", f"{t.id}: strict miss on piece {p} for {consumer}")
-                    return
                 # A stream waits for its piece until it arrives, or until its consumer wants
                 # other pieces (a seek, a stop) and this read is no longer needed.
                 while p not in t.have and not self.stopping and p in t.wanted.get(consumer, ()):
@@ -391,6 +400,14 @@ class Engine:
                 handler.wfile.write(data[lo:hi + 1])
             except OSError:
                 return
+
+    @staticmethod
+    def reader_closed(handler, timeout):
+        readable = select.select([handler.connection], [], [], timeout)[0]
+        try:
+            return bool(readable) and handler.connection.recv(1, socket.MSG_PEEK) == b""
+        except OSError:
+            return True
 
     def make_server(self):
         engine = self

@@ -4,7 +4,7 @@ using System.Diagnostics;
 namespace TorrentClipper.Core.Tests;
 
 /// <summary>
-/// Makes small media files with Debian's ffmpeg: 20 s of test picture and tone, a keyframe every 2 s.
+/// Makes media files with Debian's ffmpeg: 20 s of test picture and tone at about 6 MB, a keyframe every 2 s.
 /// Each container is made once per test run.
 /// </summary>
 internal static class TestMedia
@@ -16,9 +16,9 @@ internal static class TestMedia
         Made.GetOrAdd(extension, ext => new Lazy<string>(() =>
         {
             var path = Path.Combine(Dir, "sample." + ext);
-            Run("ffmpeg", "-v", "error", "-y", "-f", "lavfi", "-i", "testsrc=size=160x120:rate=25",
+            Run("ffmpeg", "-v", "error", "-y", "-f", "lavfi", "-i", "testsrc=size=640x360:rate=25",
                 "-f", "lavfi", "-i", "sine=frequency=440:sample_rate=44100", "-t", "20",
-                "-c:v", "libx264", "-preset", "ultrafast", "-g", "50", "-keyint_min", "50", "-sc_threshold", "0",
+                "-vf", "noise=alls=30:allf=t", "-c:v", "libx264", "-preset", "ultrafast", "-b:v", "2500k", "-g", "50", "-keyint_min", "50", "-sc_threshold", "0",
                 "-pix_fmt", "yuv420p", "-c:a", "aac", path);
             return path;
         })).Value;
