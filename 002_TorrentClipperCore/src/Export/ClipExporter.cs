@@ -60,6 +60,7 @@ public sealed class ClipExporter : IBatchJobExecutor
                 .SelectMany(r => PiecesOf(file, info.PieceLength, r))
                 .Distinct()
                 .ToList();
+            var prefetched = needed.Count;
             await _engine.SetWantedAsync(torrentId, consumer, "clip", needed, needed, ct).ConfigureAwait(false);
             await WaitForPiecesAsync(torrentId, needed, "clip", timeout, progress, ct).ConfigureAwait(false);
 
@@ -105,7 +106,7 @@ public sealed class ClipExporter : IBatchJobExecutor
                 request.OutputPath,
                 plan.ActualKeyframeStart,
                 request.Mode,
-                needed.Count - extraPieces,
+                prefetched,
                 strictRetries,
                 extraPieces,
                 status.HaveCount,
