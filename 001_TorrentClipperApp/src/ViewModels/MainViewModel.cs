@@ -101,7 +101,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IAsyncDisposable
         ToggleLanguageCommand = new RelayCommand(() => { Loc.IsArabic = !Loc.IsArabic; _settings.IsArabic = Loc.IsArabic; _settings.Save(); });
 
         _player.PositionChanged += t => OnUi(() => Playhead = t);
-        _player.PlayingStateChanged += playing => OnUi(() => { IsPlaying = playing; Raise(nameof(IsIdle)); });
+        _player.PlayingStateChanged += playing => OnUi(() => { IsPlaying = playing; Raise(nameof(IsIdle)); Raise(nameof(IsBuffering)); });
         _player.BufferingChanged += cache => OnUi(() => { Buffering = cache; Raise(nameof(IsBuffering)); });
         _player.AudioTracksChanged += (tracks, current) => OnUi(() =>
         {
