@@ -112,9 +112,8 @@ class Torrent:
             with open(full, "ab") as fh:
                 if fh.tell() < f["size"]:
                     fh.truncate(f["size"])
-        for p in range(len(self.hashes)):
-            if hashlib.sha1(self.read(self.root, p)).digest() == self.hashes[p]:
-                self.have.add(p)
+        self.have = {p for p in range(len(self.hashes))
+                     if hashlib.sha1(self.read(self.root, p)).digest() == self.hashes[p]}
 
     def file_pieces(self, index):
         f = self.files[index]
@@ -232,13 +231,12 @@ class Engine:
                 meta = bdecode(fh.read())[0]
         t = Torrent(meta, params.get("torrent_id"), params["save_dir"])
         with self.cond:
-            if t.id in self.torrents:
-                return self.torrents[t.id].info()
+            t = self.torrents.setdefault(t.id, t)
+        # A torrent already open is checked again too: its files may have been deleted since.
         t.allocate_and_check()
         with self.cond:
-            self.torrents.setdefault(t.id, t)
             self.event("torrent", f"opened {t.name} as {t.id} ({len(t.have)}/{len(t.hashes)} pieces on disk)")
-            return self.torrents[t.id].info()
+            return t.info()
 
     def describe_torrent(self, params):
         with self.cond:
@@ -377,6 +375,7 @@ class Engine:
         if not strict:
             with self.cond:
                 self.want(t, consumer, range(first_piece, last_piece + 1), mode)
+                registered = t.wanted[consumer]
         for p in range(first_piece, last_piece + 1):
             if strict and p not in t.have:
                 # What was sent may still sit unread in socket buffers. A reader that closes within
@@ -390,7 +389,12 @@ class Engine:
                 # A stream waits for its piece until it arrives, or until its consumer wants
                 # other pieces (a seek, a stop) and this read is no longer needed.
                 while p not in t.have and not self.stopping and p in t.wanted.get(consumer, ()):
-                    self.cond.wait(1.0)
+                    if self.reader_closed(handler, 0):
+                        # Its reader has gone: what this read wanted goes too, unless replaced since.
+                        if t.wanted.get(consumer) is registered:
+                            del t.wanted[consumer]
+                        return
+                    self.cond.wait(0.5)
                 if p not in t.have:
                     return
             data = t.read(t.root, p)
