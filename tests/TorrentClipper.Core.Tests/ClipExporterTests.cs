@@ -62,8 +62,9 @@ public sealed class ClipExporterTests
         var result = await exporter.ExportAsync(new ClipExportRequest(
             torrentId, 0, TimeSpan.FromSeconds(7), TimeSpan.FromSeconds(12), Path.Combine(work, "clip.mkv"), ClipExportMode.FrameAccurateReencode));
 
-        Assert.InRange(result.StrictRetryCount, 1, 6);
-        Assert.InRange(result.ExtraPiecesFetchedOnStrictMiss, 1, 10);
+        // Probing and the clip each read several pieces past the plan; a retry fetches each overflow whole.
+        Assert.InRange(result.StrictRetryCount, 1, 2);
+        Assert.InRange(result.ExtraPiecesFetchedOnStrictMiss, 1, 16);
         // With no index, video starts at the first keyframe after the seek, up to 2 s late.
         Assert.InRange(TestMedia.ProbeSeconds(result.OutputPath), 4.9, 7.1);
         Assert.Empty(await engine.GetStrictMissesAsync(torrentId));

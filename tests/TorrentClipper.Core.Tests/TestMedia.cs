@@ -5,7 +5,9 @@ namespace TorrentClipper.Core.Tests;
 
 /// <summary>
 /// Makes media files with Debian's ffmpeg: 20 s of test picture and tone at about 6 MB, a keyframe every 2 s.
-/// Each container is made once per test run.
+/// Each container is made once per test run. x264's output depends on its thread count, which ffmpeg
+/// otherwise takes from the machine's cores, so it is fixed; with 8 the first GOP is large and the
+/// bitrate uneven, so a byte estimate proportional to time is well off.
 /// </summary>
 internal static class TestMedia
 {
@@ -18,7 +20,7 @@ internal static class TestMedia
             var path = Path.Combine(Dir, "sample." + ext);
             Run("ffmpeg", "-v", "error", "-y", "-f", "lavfi", "-i", "testsrc=size=640x360:rate=25",
                 "-f", "lavfi", "-i", "sine=frequency=440:sample_rate=44100", "-t", "20",
-                "-vf", "noise=alls=30:allf=t", "-c:v", "libx264", "-preset", "ultrafast", "-b:v", "2500k", "-g", "50", "-keyint_min", "50", "-sc_threshold", "0",
+                "-vf", "noise=alls=30:allf=t", "-c:v", "libx264", "-threads", "8", "-preset", "ultrafast", "-b:v", "2500k", "-g", "50", "-keyint_min", "50", "-sc_threshold", "0",
                 "-pix_fmt", "yuv420p", "-c:a", "aac", path);
             return path;
         })).Value;

@@ -19,6 +19,9 @@ public sealed class ClipExporter : IBatchJobExecutor
 
     private const int StderrTailLines = 10;
 
+    // The plan's own default margin: how far past a strict miss a retry fetches.
+    private const long StrictMissReadAhead = 512 * 1024;
+
     private readonly EngineHost _engine;
     private readonly CacheManager _cache;
     private readonly string? _ffmpegDir;
@@ -92,12 +95,21 @@ public sealed class ClipExporter : IBatchJobExecutor
                     throw new TransientJobException($"ffmpeg still read missing pieces after {strictRetries} retries: {string.Join(", ", misses)}");
                 }
 
-                // The missed pieces go first; the rest stay wanted so nothing already planned is dropped.
+                // A miss is where ffmpeg's in-order read stopped, and it reads on from there, so each
+                // missed piece is fetched with those that follow it as far as the plan's default margin
+                // reaches. An overflow of several pieces then costs one retry, not one per piece.
+                // They go first; the rest stay wanted so nothing already planned is dropped.
+                var fetch = misses
+                    .SelectMany(p => PiecesOf(file, info.PieceLength, new ByteRange(
+                        (long)p * info.PieceLength - file.Offset,
+                        Math.Min(file.Size, (long)p * info.PieceLength - file.Offset + StrictMissReadAhead) - 1)))
+                    .Distinct()
+                    .ToList();
                 strictRetries++;
-                extraPieces += misses.Count(p => !needed.Contains(p));
-                needed = misses.Concat(needed).Distinct().ToList();
-                await _engine.SetWantedAsync(torrentId, consumer, "clip", needed, misses, ct).ConfigureAwait(false);
-                await WaitForPiecesAsync(torrentId, misses, "strict retry", timeout, progress, ct).ConfigureAwait(false);
+                extraPieces += fetch.Count(p => !needed.Contains(p));
+                needed = fetch.Concat(needed).Distinct().ToList();
+                await _engine.SetWantedAsync(torrentId, consumer, "clip", needed, fetch, ct).ConfigureAwait(false);
+                await WaitForPiecesAsync(torrentId, fetch, "strict retry", timeout, progress, ct).ConfigureAwait(false);
                 await _engine.ClearStrictMissesAsync(torrentId, consumer, ct).ConfigureAwait(false);
             }
 
@@ -189,8 +201,10 @@ public sealed class ClipExporter : IBatchJobExecutor
 
         // Stream copy can only start on a keyframe; the re-encoding modes start at the exact time.
         var start = request.Mode == ClipExportMode.OriginalQualityCopy ? keyframeStart : request.Start;
-        // Probing stays inside the file's first MiB, which the probe-ends request downloaded, and the
-        // input options stop reading at the clip's end instead of running on to whatever comes next.
+        // The probe size keeps probing near the file's first MiB, which the probe-ends request
+        // downloaded, but ffmpeg reads past the probe size to finish the frames it has begun, so it
+        // may pass that MiB and miss like any other read. The input options stop reading at the clip's end instead
+        // of running on to whatever comes next.
         var args = new List<string> { "-nostdin", "-hide_banner", "-loglevel", "error", "-y", "-probesize", "1000000", "-ss", Seconds(start), "-t", Seconds(request.End - start), "-i", url };
         args.AddRange(request.Mode switch
         {
