@@ -76,6 +76,21 @@ public sealed class BatchQueueTests
     }
 
     [Fact]
+    public void Failed_recovery_rewrite_keeps_the_good_file_and_its_jobs()
+    {
+        // The temp file beside a queue file with a name this long passes the file system's name limit.
+        var file = Path.Combine(Path.GetDirectoryName(_file)!, "queue-" + new string('q', 220) + ".json");
+        var running = Job();
+        running.Status = BatchJobStatus.Running;
+        File.WriteAllText(file, System.Text.Json.JsonSerializer.Serialize(new[] { running, Job() }));
+
+        var loaded = new BatchQueueStore(file).LoadAndRecover();
+
+        Assert.Equal(new[] { BatchJobStatus.Pending, BatchJobStatus.Pending }, loaded.Select(j => j.Status));
+        Assert.True(File.Exists(file));
+    }
+
+    [Fact]
     public async Task Completes_job_and_persists_it()
     {
         var executor = new ScriptedExecutor();
@@ -128,6 +143,35 @@ public sealed class BatchQueueTests
         await TestMedia.WaitUntil(() => paused.Status == BatchJobStatus.Paused);
         queue.ResumeQueue();
         await TestMedia.WaitUntil(() => paused.Status == BatchJobStatus.Completed);
+        Assert.Equal(3, executor.Calls);
+    }
+
+    [Fact]
+    public async Task No_cancellation_leaves_a_job_running()
+    {
+        var executor = new ScriptedExecutor
+        {
+            Run = async (_, ct, call) =>
+            {
+                // The executor's own cancellation, such as a timeout.
+                if (call == 1) throw new TaskCanceledException("timed out");
+                if (call > 2) return;
+                try { await Task.Delay(Timeout.Infinite, ct); }
+                catch (OperationCanceledException) { await Task.Delay(200); throw; }
+            },
+        };
+        await using var queue = new BatchQueueProcessor(new BatchQueueStore(_file), executor);
+        queue.Start();
+        var timedOut = queue.Enqueue(Job());
+        await TestMedia.WaitUntil(() => timedOut.Status == BatchJobStatus.Failed);
+        Assert.True(queue.RemoveJob(timedOut.Id));
+
+        // Resumed before the paused job's cancellation is handled: it runs again.
+        var resumed = queue.Enqueue(Job());
+        await TestMedia.WaitUntil(() => resumed.Status == BatchJobStatus.Running);
+        queue.PauseQueue();
+        queue.ResumeQueue();
+        await TestMedia.WaitUntil(() => resumed.Status == BatchJobStatus.Completed);
         Assert.Equal(3, executor.Calls);
     }
 

@@ -26,6 +26,27 @@ public sealed class IndexingTests
     }
 
     [Fact]
+    public async Task Mkv_tracks_running_past_the_head_probe_stay_in_the_header_ranges()
+    {
+        // A subtitle header with many styles makes Tracks about 100 KB: it starts inside the 64 KB
+        // head probe and ends beyond it.
+        var dir = Directory.CreateTempSubdirectory("tc-subs-").FullName;
+        var ass = Path.Combine(dir, "subs.ass");
+        File.WriteAllLines(ass, ["[Script Info]", "ScriptType: v4.00+", "", "[V4+ Styles]", "Format: Name, Fontname, Fontsize",
+            .. Enumerable.Range(0, 4000).Select(i => $"Style: Style{i},Arial,20"),
+            "", "[Events]", "Format: Layer, Start, End, Style, Text", "Dialogue: 0,0:00:00.50,0:00:01.50,Style1,Hello"]);
+        var mkv = Path.Combine(dir, "subbed.mkv");
+        TestMedia.Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "testsrc=size=320x180:rate=25", "-i", ass,
+            "-t", "2", "-c:v", "libx264", "-c:s", "copy", mkv);
+
+        var index = await Index(mkv);
+
+        var lastStyle = File.ReadAllBytes(mkv).AsSpan().IndexOf("Style: Style3999,"u8);
+        Assert.InRange(lastStyle, 64 * 1024, long.MaxValue);
+        Assert.Contains(index.HeaderRanges, r => r.Start <= lastStyle && lastStyle <= r.End);
+    }
+
+    [Fact]
     public async Task MpegTs_gets_duration_from_pcr_without_cues()
     {
         var index = await Index(TestMedia.Make("ts"));

@@ -116,11 +116,16 @@ public sealed class CacheManager
     public int ClearAllUnpinned()
     {
         var removed = 0;
-        foreach (var entry in ListEntries().Where(e => !e.IsPinned))
+        // The lock is held from the listing to the last delete, so an entry pinned in between
+        // is not removed.
+        lock (_lock)
         {
-            if (ClearEntry(entry.Id))
+            foreach (var entry in ListEntries().Where(e => !e.IsPinned))
             {
-                removed++;
+                if (ClearEntry(entry.Id))
+                {
+                    removed++;
+                }
             }
         }
 
@@ -139,38 +144,42 @@ public sealed class CacheManager
             return 0;
         }
 
-        var entries = ListEntries();
-        var total = entries.Sum(e => e.SizeBytes);
-        if (total <= maxBytes)
+        // As in ClearAllUnpinned, the lock spans the listing and the deletes.
+        lock (_lock)
         {
-            return 0;
-        }
-
-        var removed = 0;
-        foreach (var entry in entries.OrderBy(e => e.LastWriteUtc))
-        {
-            // Example: limit 100 and oldest-first sizes 60, 30, 50 (total 140). Removing 60 leaves
-            // 80, so the loop stops.
+            var entries = ListEntries();
+            var total = entries.Sum(e => e.SizeBytes);
             if (total <= maxBytes)
             {
-                break;
+                return 0;
             }
 
-            if (entry.IsPinned || (protectedIds is not null && protectedIds.Contains(entry.Id)))
+            var removed = 0;
+            foreach (var entry in entries.OrderBy(e => e.LastWriteUtc))
             {
-                continue;  // never evict what an active job is using
+                // Example: limit 100 and oldest-first sizes 60, 30, 50 (total 140). Removing 60 leaves
+                // 80, so the loop stops.
+                if (total <= maxBytes)
+                {
+                    break;
+                }
+
+                if (entry.IsPinned || (protectedIds is not null && protectedIds.Contains(entry.Id)))
+                {
+                    continue;  // never evict what an active job is using
+                }
+
+                if (ClearEntry(entry.Id))
+                {
+                    // A failed delete leaves total unchanged, and the loop moves on to the next-oldest
+                    // entry.
+                    total -= entry.SizeBytes;
+                    removed++;
+                }
             }
 
-            if (ClearEntry(entry.Id))
-            {
-                // A failed delete leaves total unchanged, and the loop moves on to the next-oldest
-                // entry.
-                total -= entry.SizeBytes;
-                removed++;
-            }
+            return removed;
         }
-
-        return removed;
     }
 
     private HashSet<string> LoadPins()

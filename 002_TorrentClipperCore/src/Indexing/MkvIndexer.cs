@@ -158,10 +158,10 @@ public static class MkvIndexer
             {
                 ParseInfo(rangeBytes.Data, ref timestampScaleNs, ref rawDuration);
                 var infoEnd = Math.Min(fileSize - 1, absInfo + rangeBytes.TotalSize - 1);
-                // The Info range is added only when it starts beyond the head range, so bytes
-                // already covered by the head range are not listed again.
-                if (infoEnd >= absInfo && absInfo > headerEndByte)
-                    headerRanges.Add(new ByteRange(absInfo, infoEnd));
+                // Only the part beyond the head range is added, so bytes already covered by the
+                // head range are not listed again.
+                if (infoEnd >= absInfo && infoEnd > headerEndByte)
+                    headerRanges.Add(new ByteRange(Math.Max(absInfo, headerEndByte + 1), infoEnd));
             }
         }
 
@@ -176,8 +176,8 @@ public static class MkvIndexer
             {
                 videoTrackNumber ??= FindVideoTrackNumber(rangeBytes.Data);
                 var tracksEnd = Math.Min(fileSize - 1, absInfo + rangeBytes.TotalSize - 1);
-                if (tracksEnd >= absInfo && absInfo > headerEndByte)
-                    headerRanges.Add(new ByteRange(absInfo, tracksEnd));
+                if (tracksEnd >= absInfo && tracksEnd > headerEndByte)
+                    headerRanges.Add(new ByteRange(Math.Max(absInfo, headerEndByte + 1), tracksEnd));
             }
         }
 

@@ -492,7 +492,9 @@ public sealed class BatchQueueProcessor : IAsyncDisposable
                 QueueChanged?.Invoke();
                 JobCompleted?.Invoke(job);
             }
-            catch (OperationCanceledException) when (shutdownCt.IsCancellationRequested)
+            // A job the user cancelled before the exit goes on to the handler below and stays
+            // Cancelled. CancelJob sets that status before it cancels the token.
+            catch (OperationCanceledException) when (shutdownCt.IsCancellationRequested && job.Status != BatchJobStatus.Cancelled)
             {
                 // App is exiting — stop cleanly without marking user cancellation.
                 lock (_stateLock)
@@ -505,12 +507,12 @@ public sealed class BatchQueueProcessor : IAsyncDisposable
                 }
                 QueueChanged?.Invoke();
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (jobCts.IsCancellationRequested)
             {
                 lock (_stateLock)
                 {
-                    // If the job is neither Cancelled nor paused, its status is left unchanged
-                    // here.
+                    // A cancellation the executor raised itself, such as a timeout, is not this
+                    // one: it fails the job below.
                     if (job.Status == BatchJobStatus.Cancelled)
                     {
                         // User cancel already marked final state and saved.
@@ -522,6 +524,12 @@ public sealed class BatchQueueProcessor : IAsyncDisposable
                         job.Status = BatchJobStatus.Paused;
                         job.StatusDetail = "Paused — cached pieces kept";
                         job.AppendLog("Paused by user; cached pieces retained.");
+                    }
+                    else
+                    {
+                        // Paused and resumed before this ran: the job waits in the queue again.
+                        job.Status = BatchJobStatus.Pending;
+                        job.StatusDetail = "Resumed — waiting in queue";
                     }
                     _store.Save(_jobs);
                 }

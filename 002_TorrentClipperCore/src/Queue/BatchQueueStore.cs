@@ -70,8 +70,9 @@ public sealed class BatchQueueStore
 
                 if (anyAlteredForRecovery)
                 {
-                    // Rewriting keeps the file in step with the recovered in-memory state.
-                    SaveInternal(jobs);
+                    // Rewriting keeps the file in step with the recovered in-memory state. A failed
+                    // rewrite is no corruption: the good file stays, and the next save writes it.
+                    try { SaveInternal(jobs); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
                 }
                 return jobs;
             }
