@@ -239,7 +239,8 @@ public sealed class VideoPlayerController : IAsyncDisposable
         }
         finally
         {
-            _opLock.Release();
+            // A call that waited while the controller was disposed releases a disposed lock.
+            try { _opLock.Release(); } catch (ObjectDisposedException) { /* disposed meanwhile */ }
         }
     }
 
@@ -291,7 +292,7 @@ public sealed class VideoPlayerController : IAsyncDisposable
         }
         finally
         {
-            _opLock.Release();
+            try { _opLock.Release(); } catch (ObjectDisposedException) { /* disposed meanwhile */ }
         }
     }
 
@@ -310,7 +311,7 @@ public sealed class VideoPlayerController : IAsyncDisposable
         }
         finally
         {
-            _opLock.Release();
+            try { _opLock.Release(); } catch (ObjectDisposedException) { /* disposed meanwhile */ }
         }
     }
 
