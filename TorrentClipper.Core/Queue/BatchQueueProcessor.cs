@@ -3,14 +3,14 @@ using TorrentClipper.Core.Export;
 namespace TorrentClipper.Core.Queue;
 
 /// <summary>
-/// Background batch processor (plan sections 8 and 9). Processes queued jobs one at a
+/// Background batch processor. Processes queued jobs one at a
 /// time while the UI stays responsive, persists state after every meaningful change so
 /// the app can be closed and later reopened without losing the queue, and retries
 /// transient failures with bounded, backed-off delays instead of aborting the batch.
 ///
 /// <para>
 /// All queue/state work happens under a single <c>_stateLock</c> held only long enough to
-/// snapshot or mutate state — never across an await point — per the plan's locking rules.
+/// snapshot or mutate state — never across an await point.
 /// </para>
 /// </summary>
 public sealed class BatchQueueProcessor : IAsyncDisposable
@@ -63,7 +63,7 @@ public sealed class BatchQueueProcessor : IAsyncDisposable
     }
 
     /// <summary>
-    /// Exponential backoff per plan section 9: 15s, 30s, 60s, 120s, then capped at 300s.
+    /// Exponential backoff: 15s, 30s, 60s, 120s, then capped at 300s.
     /// </summary>
     public static TimeSpan DefaultBackoff(int retryNumber) => retryNumber switch
     {
@@ -85,7 +85,7 @@ public sealed class BatchQueueProcessor : IAsyncDisposable
     }
 
     /// <summary>
-    /// Starts the background worker exactly once (plan section 8). The worker sleeps on a
+    /// Starts the background worker exactly once. The worker sleeps on a
     /// semaphore and only wakes when work might be available, so it does not burn the
     /// CPU at idle instead of spin-polling.
     /// </summary>
@@ -105,7 +105,7 @@ public sealed class BatchQueueProcessor : IAsyncDisposable
     }
 
     /// <summary>
-    /// Adds a new job to the end of the queue (plan section 11.3). The job is persisted
+    /// Adds a new job to the end of the queue. The job is persisted
     /// immediately, before queue processing begins, so it survives a crash or restart.
     /// Returns the job for fluent use.
     /// </summary>
@@ -132,7 +132,7 @@ public sealed class BatchQueueProcessor : IAsyncDisposable
     }
 
     /// <summary>
-    /// Pauses the queue (plan section 13, Story 14): stops starting new jobs and requests a
+    /// Pauses the queue: stops starting new jobs and requests a
     /// soft cancel of the in-flight job so its state and cached pieces are preserved.
     /// </summary>
     public void PauseQueue()
@@ -178,7 +178,7 @@ public sealed class BatchQueueProcessor : IAsyncDisposable
     }
 
     /// <summary>
-    /// Cancels one specific job (plan section 13, Story 15). Only affects the targeted
+    /// Cancels one specific job. Only affects the targeted
     /// job; other pending jobs keep running.
     /// </summary>
     public bool CancelJob(string jobId)
@@ -317,7 +317,7 @@ public sealed class BatchQueueProcessor : IAsyncDisposable
     private async Task WorkerLoopAsync(CancellationToken shutdownCt)
     {
         // Only announce queue-empty once we have actually processed something since the
-        // last wake (plan section 11.6). A spurious/startup wake on an already-empty
+        // last wake. A spurious/startup wake on an already-empty
         // queue must stay silent, otherwise the Start message is immediately
         // overwritten by a misleading "queue empty" status line.
         bool hadWorkSinceLastIdle = false;
@@ -403,7 +403,7 @@ public sealed class BatchQueueProcessor : IAsyncDisposable
 
     /// <summary>
     /// Runs one job through to completion, failure, retry scheduling, or user
-    /// cancellation, writing every state transition through to disk (plan section 11.4).
+    /// cancellation, writing every state transition through to disk.
     /// </summary>
     private async Task RunSingleJobAsync(BatchJob job, CancellationToken shutdownCt)
     {
@@ -564,7 +564,7 @@ public sealed class BatchQueueProcessor : IAsyncDisposable
             }
             catch (Exception ex)
             {
-                // Per-job failures must not kill the queue or lose the batch (plan section 9).
+                // Per-job failures must not kill the queue or lose the batch.
                 lock (_stateLock)
                 {
                     job.Status = BatchJobStatus.Failed;

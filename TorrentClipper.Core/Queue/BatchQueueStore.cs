@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace TorrentClipper.Core.Queue;
 
 /// <summary>
-/// Durable JSON persistence for the batch queue (plan sections 11.2 and 11.5). Every
+/// Durable JSON persistence for the batch queue. Every
 /// state transition is written through to disk with a write-to-temp-then-rename step so a
 /// crash or kill mid-write cannot leave a truncated queue file behind.
 /// </summary>
@@ -34,7 +34,7 @@ public sealed class BatchQueueStore
     }
 
     /// <summary>
-    /// Loads the saved queue, recovering from a crash gracefully (plan section 11.5, 14.5):
+    /// Loads the saved queue, recovering from a crash gracefully:
     /// jobs that were left mid-processing are reset to <see cref="BatchJobStatus.Pending"/>
     /// instead of being lost or stuck forever.
     /// </summary>
