@@ -109,9 +109,9 @@ public static class MkvIndexer
             {
                 // This element extends beyond what we've loaded. If it's INFO, TRACKS, or CUES, we will
                 // fetch it separately below.
-                if (eid == IdInfo && infoPos is null) infoPos = (long)(saved - segmentDataOffset);
-                else if (eid == IdTracks && tracksSeekPos is null) tracksSeekPos = (long)(saved - segmentDataOffset);
-                else if (eid == IdCues && cuesSeekPos is null) cuesSeekPos = (long)(saved - segmentDataOffset);
+                if (eid == IdInfo && infoPos is null) infoPos = saved - segmentDataOffset;
+                else if (eid == IdTracks && tracksSeekPos is null) tracksSeekPos = saved - segmentDataOffset;
+                else if (eid == IdCues && cuesSeekPos is null) cuesSeekPos = saved - segmentDataOffset;
                 break;
             }
 
@@ -137,7 +137,7 @@ public static class MkvIndexer
             else if (eid == IdCues)
             {
                 // Cues near the start — rare but possible in well-optimised files.
-                cuesSeekPos ??= (long)(saved - segmentDataOffset);
+                cuesSeekPos ??= saved - segmentDataOffset;
             }
 
             elPos += (int)esize;
@@ -168,16 +168,16 @@ public static class MkvIndexer
         // Parse TRACKS if SeekHead told us where it is (and we need the video track number).
         if (!tracksParsed && tracksSeekPos.HasValue)
         {
-            var absInfo = segmentDataOffset + tracksSeekPos.Value;
+            var absTracks = segmentDataOffset + tracksSeekPos.Value;
             // Tracks payloads above 1 MB are not read. Info is capped at 64 KB and Cues at
             // MaxCuesBytes.
-            var rangeBytes = await ReadElementPayloadWithSpanAsync(stream, absInfo, IdTracks, 1 * 1024 * 1024, ct).ConfigureAwait(false);
+            var rangeBytes = await ReadElementPayloadWithSpanAsync(stream, absTracks, IdTracks, 1 * 1024 * 1024, ct).ConfigureAwait(false);
             if (rangeBytes.Data is not null)
             {
                 videoTrackNumber ??= FindVideoTrackNumber(rangeBytes.Data);
-                var tracksEnd = Math.Min(fileSize - 1, absInfo + rangeBytes.TotalSize - 1);
-                if (tracksEnd >= absInfo && tracksEnd > headerEndByte)
-                    headerRanges.Add(new ByteRange(Math.Max(absInfo, headerEndByte + 1), tracksEnd));
+                var tracksEnd = Math.Min(fileSize - 1, absTracks + rangeBytes.TotalSize - 1);
+                if (tracksEnd >= absTracks && tracksEnd > headerEndByte)
+                    headerRanges.Add(new ByteRange(Math.Max(absTracks, headerEndByte + 1), tracksEnd));
             }
         }
 
@@ -186,19 +186,19 @@ public static class MkvIndexer
 
         if (cuesSeekPos.HasValue)
         {
-            var absInfo = segmentDataOffset + cuesSeekPos.Value;
+            var absCues = segmentDataOffset + cuesSeekPos.Value;
             // A SeekHead position can point past the end of a short or partial file.
-            if (absInfo >= 0 && absInfo < fileSize)
+            if (absCues >= 0 && absCues < fileSize)
             {
-                var rangeBytes = await ReadElementPayloadWithSpanAsync(stream, absInfo, IdCues, MaxCuesBytes, ct).ConfigureAwait(false);
+                var rangeBytes = await ReadElementPayloadWithSpanAsync(stream, absCues, IdCues, MaxCuesBytes, ct).ConfigureAwait(false);
                 if (rangeBytes.Data is not null)
                 {
                     ParseCues(rangeBytes.Data, segmentDataOffset, timestampScaleNs, videoTrackNumber, cues);
 
-                    var cuesEnd = Math.Min(fileSize - 1, absInfo + rangeBytes.TotalSize - 1);
+                    var cuesEnd = Math.Min(fileSize - 1, absCues + rangeBytes.TotalSize - 1);
                     // Unlike Info and Tracks, the Cues range is not tested against headerEndByte.
-                    if (cuesEnd >= absInfo)
-                        headerRanges.Add(new ByteRange(absInfo, cuesEnd));
+                    if (cuesEnd >= absCues)
+                        headerRanges.Add(new ByteRange(absCues, cuesEnd));
                 }
             }
         }
@@ -466,7 +466,7 @@ public static class MkvIndexer
         // A zero first byte has no marker bit in its first eight bits, so no width can be derived
         // and the read fails without moving pos.
         if (first == 0) return false;
-        var mask = (int)0x80;
+        var mask = 0x80;
         width = 1;
         // The width is one plus the count of leading zero bits in the first byte. For example,
         // 0x1A (0001 1010) gives width 4 and leaves the mask at 0x10.
@@ -477,7 +477,7 @@ public static class MkvIndexer
         }
         if (width > 8 || pos + width > data.Length) return false;
         // Stripping clears only the marker bit, so size byte 0x85 yields 5 and 0x40 0x02 yields 2.
-        value = stripMarker ? (ulong)(first & ~mask) : (ulong)first;
+        value = stripMarker ? (ulong)(first & ~mask) : first;
         for (var i = 1; i < width; i++) value = (value << 8) | data[pos + i];
         pos += width;
         return true;
