@@ -141,15 +141,15 @@ public sealed class MediaIndex
         var startFrac = Math.Clamp(start.TotalSeconds / Duration.TotalSeconds, 0.0, 1.0);
         var endFrac = Math.Clamp(end.TotalSeconds / Duration.TotalSeconds, startFrac, 1.0);
         var payloadStart = HeaderRanges.Count > 0 ? Math.Min(FileSize - 1, HeaderRanges[0].End + 1) : 0;
-        // payloadEnd holds the payload length in bytes, not an offset. It is at least 1.
-        var payloadEnd = Math.Max(1, FileSize - payloadStart);
+        // The payload length in bytes is at least 1.
+        var payloadLength = Math.Max(1, FileSize - payloadStart);
         // The default margin is 5% of the payload, capped at 512 KiB.
-        var effectiveMargin = marginBytes > 0 ? marginBytes : Math.Min(512 * 1024, payloadEnd / 20);
+        var effectiveMargin = marginBytes > 0 ? marginBytes : Math.Min(512 * 1024, payloadLength / 20);
 
-        // Example: payloadStart 1000, payloadEnd 10,000,000, duration 100 s, clip 20–30 s. The
+        // Example: payloadStart 1000, payloadLength 10,000,000, duration 100 s, clip 20–30 s. The
         // margin is 500,000, giving a range of 1,501,000 to 3,501,000.
-        var estimatedStart = Math.Clamp(payloadStart + (long)(startFrac * payloadEnd) - effectiveMargin, 0, FileSize - 1);
-        var estimatedEnd = Math.Clamp(payloadStart + (long)(endFrac * payloadEnd) + effectiveMargin, estimatedStart, FileSize - 1);
+        var estimatedStart = Math.Clamp(payloadStart + (long)(startFrac * payloadLength) - effectiveMargin, 0, FileSize - 1);
+        var estimatedEnd = Math.Clamp(payloadStart + (long)(endFrac * payloadLength) + effectiveMargin, estimatedStart, FileSize - 1);
         return new ClipBytePlan(start, estimatedStart, estimatedEnd, HeaderRanges, IsExact: false);
     }
 

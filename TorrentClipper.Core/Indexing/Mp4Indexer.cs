@@ -108,22 +108,22 @@ public static class Mp4Indexer
             }
         }
         // Refine video keyframe offsets to cover any audio packet appearing earlier in file layout
-        var outerCues = videoCues ?? new List<CuePoint>();
-        if (outerCues.Count > 0 && audioCuesList.Count > 0)
-        for (int i = 0; i < outerCues.Count; i++)
+        var keyframeCues = videoCues ?? new List<CuePoint>();
+        if (keyframeCues.Count > 0 && audioCuesList.Count > 0)
+        for (int i = 0; i < keyframeCues.Count; i++)
         {
-            long audioMin = outerCues[i].ByteOffset;
-            var t = outerCues[i].Time;
+            long audioMin = keyframeCues[i].ByteOffset;
+            var t = keyframeCues[i].Time;
             foreach (var track in audioCuesList)
             {
                 long a = FindByteOffsetAtOrBefore(track, t);
                 if (a >= 0 && a < audioMin && audioMin - a <= 2L * 1024 * 1024)
                     audioMin = a;
             }
-            if (audioMin != outerCues[i].ByteOffset)
-                outerCues[i] = new CuePoint(t, audioMin);
+            if (audioMin != keyframeCues[i].ByteOffset)
+                keyframeCues[i] = new CuePoint(t, audioMin);
         }
-        return (duration, outerCues);
+        return (duration, keyframeCues);
     }
 
     private static long FindByteOffsetAtOrBefore(List<CuePoint> track, TimeSpan target)
