@@ -78,7 +78,7 @@ public sealed class VideoPlayerController : IAsyncDisposable
         {
             _isPlaying = true;
             PlayingStateChanged?.Invoke(true);
-            NotifyAudioTracksAsync();
+            NotifyAudioTracks();
         };
 
         _player.Paused += (_, _) =>
@@ -167,7 +167,7 @@ public sealed class VideoPlayerController : IAsyncDisposable
         });
     }
 
-    private void NotifyAudioTracksAsync()
+    private void NotifyAudioTracks()
     {
         _ = Task.Run(async () =>
         {
@@ -188,8 +188,7 @@ public sealed class VideoPlayerController : IAsyncDisposable
                     .Select((d, i) => new AudioTrackItem(d.Id, string.IsNullOrWhiteSpace(d.Name) ? $"Audio {i + 1}" : d.Name))
                     .ToList();
 
-                var currentTrack = _player.AudioTrack;
-                AudioTracksChanged?.Invoke(list, currentTrack);
+                AudioTracksChanged?.Invoke(list, _player.AudioTrack);
             }
             catch { }
         });
