@@ -15,30 +15,30 @@ public static class MpegTsIndexer
         int probeBytes = (int)Math.Min(ProbeWindowBytes, fileSize);
         byte[] headBuf = new byte[probeBytes];
         stream.Seek(0, SeekOrigin.Begin);
-        int head = await MkvIndexer.ReadFullAsync(stream, headBuf, ct).ConfigureAwait(false);
+        int headLen = await MkvIndexer.ReadFullAsync(stream, headBuf, ct).ConfigureAwait(false);
 
-        int stride = DetectStride(headBuf.AsSpan(0, head));
+        int stride = DetectStride(headBuf.AsSpan(0, headLen));
         if (stride == 0)
             return new MediaIndex(ContainerKind.MpegTs, TimeSpan.Zero, fileSize, false, [], []);
 
-        var firstPcrs = ExtractPcrs(headBuf.AsSpan(0, head), stride, takeFirst: true);
+        var firstPcrs = ExtractPcrs(headBuf.AsSpan(0, headLen), stride, takeFirst: true);
 
         // Probe the tail for the last PCR.
         byte[] tailBuf;
-        int tail;
+        int tailLen;
         if (fileSize <= ProbeWindowBytes)
         {
             tailBuf = headBuf;
-            tail = head;
+            tailLen = headLen;
         }
         else
         {
             int tailBytes = (int)Math.Min(ProbeWindowBytes, fileSize);
             tailBuf = new byte[tailBytes];
             stream.Seek(fileSize - tailBytes, SeekOrigin.Begin);
-            tail = await MkvIndexer.ReadFullAsync(stream, tailBuf, ct).ConfigureAwait(false);
+            tailLen = await MkvIndexer.ReadFullAsync(stream, tailBuf, ct).ConfigureAwait(false);
         }
-        var lastPcrs = ExtractPcrs(tailBuf.AsSpan(0, tail), stride, takeFirst: false);
+        var lastPcrs = ExtractPcrs(tailBuf.AsSpan(0, tailLen), stride, takeFirst: false);
 
         TimeSpan duration = TimeSpan.Zero;
         foreach (var (pid, first) in firstPcrs)
